@@ -1,6 +1,8 @@
 using RalvoRo.Core;
 using RalvoRo.Features;
 
+[assembly: MelonLoader.MelonInfo(typeof(RalvoRo.Main), "RalvoRo", RalvoRo.Main.Version, "Dalvonex")]
+
 namespace RalvoRo;
 
 public sealed class Main : MelonLoader.MelonMod

@@ -353,7 +353,7 @@ internal sealed class SpawnTools
         if (item.Poolee != null) despawn?.Invoke(item.Poolee);
     }
 
-    internal string FreezeNpc(bool freeze, bool all)
+    internal string FreezeNpc(bool freeze, bool all = false)
     {
         Spawned[] targets = all
             ? tracked.Where(item=>item.Crate.Category == Kind.NPCs).ToArray()
@@ -390,7 +390,7 @@ internal sealed class SpawnTools
         return changed is 0 ? "No compatible NPC changed." : $"{(freeze ? "Froze" : "Unfroze")} {changed} tracked NPC(s).";
     }
 
-    internal string Manipulate(bool move)
+    internal string Manipulate(bool move = false)
     {
         if (Current is not { } item || item.Poolee == null || item.Crate.Category is Kind.NPCs or Kind.Vehicles) return "Select a tracked prop or weapon first.";
         Transform target = item.OriginalTransform;

@@ -338,7 +338,7 @@ namespace RalvoRo.Features
 			// The right hand wins when both hands hold a gun.
 			var gun = rightGun != null ? rightGun : leftGun;
 			if (gun == null) return "Hold a compatible weapon to inspect it.";
-			return $"{gun.name}: {gunAmmo?.Invoke(gun)?.ToString() ?? "?"} rounds | {roundsPerMinute?.Invoke(gun)?.ToString("0") ?? "?"} RPM";
+			return $"{gun.name}: {gunAmmo?.Invoke(gun).ToString() ?? "?"} rounds | {roundsPerMinute?.Invoke(gun).ToString("0") ?? "?"} RPM";
 		}
 
 		internal void Reset()

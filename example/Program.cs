@@ -1,0 +1,52 @@
+// The start: the game with the RalvoRo mod, driven by commands typed or piped in, one a line.
+// After each command one frame runs; what the mod logs and any dialog print as they happen.
+using System.Globalization;
+using static Game.Game;
+
+Start("RalvoRo");
+Console.WriteLine("Game started with RalvoRo. Type help for the commands.");
+string line;
+while ((line = Console.ReadLine()) is not null)
+{
+    var words = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+    if (words.Length == 0) continue;
+    Console.WriteLine("> " + line.Trim());
+    if (words[0] == "quit") break;
+    try
+    {
+        if (Run(words[0], words[1..]) is { Length: > 0 } output) Console.WriteLine(output);
+        Frame();
+    }
+    catch (Exception exception) when (exception is ArgumentException or FormatException or IndexOutOfRangeException)
+    {
+        Console.WriteLine("? " + exception.Message);
+    }
+}
+Quit();
+Console.WriteLine("Game closed.");
+
+static float N(string word) => float.Parse(word, CultureInfo.InvariantCulture);
+
+static string Run(string command, string[] args)
+{
+    switch (command)
+    {
+        case "menu":
+            // The longest run of words that names an element is the path; the words after it are the value.
+            for (int count = args.Length; count > 0; count--)
+                if (TryFind(string.Join(' ', args[..count])) is not null)
+                    return Use(string.Join(' ', args[..count]), count < args.Length ? string.Join(' ', args[count..]) : null);
+            throw new ArgumentException($"No menu element {string.Join(' ', args)}.");
+        case "tree": return Tree();
+        case "press": Press(args); return "";
+        case "stick": Stick(args[0], N(args[1]), N(args[2])); return "";
+        case "look": Look(N(args[0]), N(args[1])); return "";
+        case "jump": Jump(); return "";
+        case "wait": Wait(N(args[0])); return "";
+        case "scene": LoadScene(); return "Scene loaded.";
+        case "state": return State();
+        case "help":
+            return "menu PATH [VALUE] | tree | press BUTTON... | stick left|right X Y | look PITCH YAW | jump | wait SECONDS | scene | state | quit";
+        default: throw new ArgumentException($"Unknown command {command}.");
+    }
+}

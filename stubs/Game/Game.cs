@@ -1,0 +1,134 @@
+// Stand-in for the game and its mod loader: starts the game, loads mods through their MelonInfo,
+// runs frames, loads scenes, takes the player's input and reports what the game holds.
+using System.Globalization;
+using System.Reflection;
+using System.Text;
+using BoneLib;
+using BoneLib.BoneMenu;
+using Il2CppSLZ.Marrow;
+using MelonLoader;
+using UnityEngine;
+
+namespace Game;
+
+public static partial class Game
+{
+    /// <summary>Real seconds a frame lasts; each frame runs one physics step.</summary>
+    public const float FrameSeconds = 0.02f;
+    static readonly List<MelonMod> mods = new();
+    static readonly HashSet<string> held = new();
+    static float landAt;
+
+    /// <summary>Starts the game afresh with the named mods, as the loader finds them.</summary>
+    public static void Start(params string[] modNames)
+    {
+        Quit();
+        Application.Quit();
+        MelonLogger.Lines.Clear();
+        Menu.Initialize();
+        held.Clear();
+        if (AppDomain.CurrentDomain.GetAssemblies().Any(item => item.GetName().Name == "LabFusion")) Fusion(false);
+        Build();
+        foreach (var name in modNames)
+        {
+            var mod = MelonMod.Load(Assembly.Load(name));
+            mods.Add(mod);
+            mod.OnInitializeMelon();
+        }
+        foreach (var mod in mods) mod.OnSceneWasLoaded(1, "Level");
+    }
+
+    static void Build()
+    {
+        BuildLevel();
+        BuildRig();
+    }
+
+    /// <summary>One frame: time advances, the controllers report, the physics step runs, then the update.</summary>
+    public static void Frame()
+    {
+        Time.unscaledTime += FrameSeconds;
+        Rig.leftController.SetButtons(held.Contains("left.a"), held.Contains("left.b"));
+        Rig.rightController.SetButtons(held.Contains("right.a"), held.Contains("right.b"));
+        var physics = Rig.physicsRig;
+        if (!physics.physG.isGrounded && Time.unscaledTime >= landAt)
+        {
+            physics.physG.isGrounded = true;
+            var pelvis = physics.torso.rbPelvis;
+            pelvis.velocity = new Vector3(pelvis.velocity.x, 0, pelvis.velocity.z);
+        }
+        foreach (var mod in mods) mod.OnFixedUpdate();
+        foreach (var mod in mods) mod.OnUpdate();
+    }
+
+    public static void Wait(float seconds)
+    {
+        for (float waited = 0; waited < seconds - 1e-4f; waited += FrameSeconds) Frame();
+    }
+
+    /// <summary>Holds or releases a button: left.a, left.b, right.a, right.b.</summary>
+    public static void Hold(string button, bool down)
+    {
+        if (down) held.Add(button); else held.Remove(button);
+    }
+
+    /// <summary>Presses the buttons together for one frame.</summary>
+    public static void Press(params string[] buttons)
+    {
+        foreach (var button in buttons) Hold(button, true);
+        Frame();
+        foreach (var button in buttons) Hold(button, false);
+    }
+
+    public static void Stick(string hand, float x, float y) =>
+        (hand == "left" ? Rig.leftController : Rig.rightController).thumbstick = new Vector2(x, y);
+
+    /// <summary>Turns the head: pitch up is negative, yaw right is positive, in degrees.</summary>
+    public static void Look(float pitch, float yaw) => Rig.physicsRig.head.localRotation = Quaternion.Euler(pitch, yaw, 0);
+
+    /// <summary>The player's own jump; from the ground the player lands again after the rise and fall.</summary>
+    public static void Jump()
+    {
+        bool grounded = Rig.physicsRig.physG.isGrounded;
+        Rig.remapHeptaRig.Jump();
+        if (grounded && !Rig.physicsRig.physG.isGrounded) landAt = Time.unscaledTime + 2 * RemapRig.JumpSpeed / -Physics.gravity.y;
+    }
+
+    public static void LoadScene(string sceneName = "Level")
+    {
+        HelperMethods.Loading = true;
+        UnityEngine.SceneManagement.SceneManager.LoadScene(sceneName);
+        Build();
+        foreach (var mod in mods) mod.OnSceneWasLoaded(1, sceneName);
+        HelperMethods.Loading = false;
+    }
+
+    /// <summary>Unloads the mods.</summary>
+    public static void Quit()
+    {
+        foreach (var mod in mods) mod.OnDeinitializeMelon();
+        mods.Clear();
+    }
+
+    /// <summary>Loads the Fusion mod if it is not yet loaded, and puts the player in a server or out of it.</summary>
+    public static void Fusion(bool server) => LabFusion.Network.NetworkInfo.HasServer = server;
+
+    static string F(float value) => value.ToString("0.##", CultureInfo.InvariantCulture);
+
+    /// <summary>What the game holds: the player, the world, the held gun and the tracked objects.</summary>
+    public static string State()
+    {
+        var text = new StringBuilder();
+        var physics = Rig.physicsRig;
+        var head = physics.head;
+        var forward = head.forward;
+        var health = Rig.health;
+        text.AppendLine($"player: position {physics.centerOfPressure.position}, head {head.position} pitch {F(-MathF.Asin(forward.y) * Mathf.Rad2Deg)} yaw {F(head.rotation.Yaw)}, grounded {physics.physG.isGrounded}");
+        text.AppendLine($"health: {health.healthMode} {F(health.curr_Health)}/{F(health.max_Health)}{(health.alive ? "" : " dead")}, avatar speed {F(Rig.avatar._speed)}");
+        var colliders = Rig.GetComponentsInChildren<Collider>(true);
+        var bodies = physics.GetComponentsInChildren<Rigidbody>(true);
+        text.AppendLine($"rig: pelvis velocity {physics.torso.rbPelvis.velocity}, colliders enabled {colliders.Count(item => item.enabled)}/{colliders.Length}, kinematic bodies {bodies.Count(item => item.isKinematic)}/{bodies.Length}");
+        text.Append($"world: gravity {Physics.gravity}, time scale {F(Time.timeScale)}, fixed step {F(Time.fixedDeltaTime)}");
+        return text.ToString();
+    }
+}
