@@ -48,9 +48,9 @@ public static partial class Game
     public static void Frame()
     {
         Time.unscaledTime += FrameSeconds;
-        Rig.leftController.SetButtons(held.Contains("left.a"), held.Contains("left.b"));
-        Rig.rightController.SetButtons(held.Contains("right.a"), held.Contains("right.b"));
-        var physics = Rig.physicsRig;
+        LocalRig.leftController.SetButtons(held.Contains("left.a"), held.Contains("left.b"));
+        LocalRig.rightController.SetButtons(held.Contains("right.a"), held.Contains("right.b"));
+        var physics = LocalRig.physicsRig;
         if (!physics.physG.isGrounded && Time.unscaledTime >= landAt)
         {
             physics.physG.isGrounded = true;
@@ -81,17 +81,17 @@ public static partial class Game
     }
 
     public static void Stick(string hand, float x, float y) =>
-        (hand == "left" ? Rig.leftController : Rig.rightController).thumbstick = new Vector2(x, y);
+        (hand == "left" ? LocalRig.leftController : LocalRig.rightController).thumbstick = new Vector2(x, y);
 
     /// <summary>Turns the head: pitch up is negative, yaw right is positive, in degrees.</summary>
-    public static void Look(float pitch, float yaw) => Rig.physicsRig.head.localRotation = Quaternion.Euler(pitch, yaw, 0);
+    public static void Look(float pitch, float yaw) => LocalRig.physicsRig.head.localRotation = Quaternion.Euler(pitch, yaw, 0);
 
     /// <summary>The player's own jump; from the ground the player lands again after the rise and fall.</summary>
     public static void Jump()
     {
-        bool grounded = Rig.physicsRig.physG.isGrounded;
-        Rig.remapHeptaRig.Jump();
-        if (grounded && !Rig.physicsRig.physG.isGrounded) landAt = Time.unscaledTime + 2 * RemapRig.JumpSpeed / -Physics.gravity.y;
+        bool grounded = LocalRig.physicsRig.physG.isGrounded;
+        LocalRig.remapHeptaRig.Jump();
+        if (grounded && !LocalRig.physicsRig.physG.isGrounded) landAt = Time.unscaledTime + 2 * RemapRig.JumpSpeed / -Physics.gravity.y;
     }
 
     public static void LoadScene(string sceneName = "Level")
@@ -113,19 +113,19 @@ public static partial class Game
     /// <summary>Loads the Fusion mod if it is not yet loaded, and puts the player in a server or out of it.</summary>
     public static void Fusion(bool server) => LabFusion.Network.NetworkInfo.HasServer = server;
 
-    static string F(float value) => value.ToString("0.##", CultureInfo.InvariantCulture);
+    static string F(float value) => (value == 0 ? 0 : value).ToString("0.##", CultureInfo.InvariantCulture);
 
     /// <summary>What the game holds: the player, the world, the held gun and the tracked objects.</summary>
     public static string State()
     {
         var text = new StringBuilder();
-        var physics = Rig.physicsRig;
+        var physics = LocalRig.physicsRig;
         var head = physics.head;
         var forward = head.forward;
-        var health = Rig.health;
-        text.AppendLine($"player: position {physics.centerOfPressure.position}, head {head.position} pitch {F(-MathF.Asin(forward.y) * Mathf.Rad2Deg)} yaw {F(head.rotation.Yaw)}, grounded {physics.physG.isGrounded}");
-        text.AppendLine($"health: {health.healthMode} {F(health.curr_Health)}/{F(health.max_Health)}{(health.alive ? "" : " dead")}, avatar speed {F(Rig.avatar._speed)}");
-        var colliders = Rig.GetComponentsInChildren<Collider>(true);
+        var health = LocalRig.health;
+        text.AppendLine($"player: position {physics.centerOfPressure.position}, head {head.position} pitch {F(-MathF.Asin(forward.y) * Mathf.Rad2Deg)} yaw {F(MathF.Atan2(forward.x, forward.z) * Mathf.Rad2Deg)}, grounded {physics.physG.isGrounded}");
+        text.AppendLine($"health: {health.healthMode} {F(health.curr_Health)}/{F(health.max_Health)}{(health.alive ? "" : " dead")}, avatar speed {F(LocalRig.avatar._speed)}");
+        var colliders = LocalRig.GetComponentsInChildren<Collider>(true);
         var bodies = physics.GetComponentsInChildren<Rigidbody>(true);
         text.AppendLine($"rig: pelvis velocity {physics.torso.rbPelvis.velocity}, colliders enabled {colliders.Count(item => item.enabled)}/{colliders.Length}, kinematic bodies {bodies.Count(item => item.isKinematic)}/{bodies.Length}");
         text.Append($"world: gravity {Physics.gravity}, time scale {F(Time.timeScale)}, fixed step {F(Time.fixedDeltaTime)}");

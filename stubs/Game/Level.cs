@@ -7,7 +7,7 @@ namespace Game;
 
 public static partial class Game
 {
-    public static RigManager Rig { get; private set; }
+    public static RigManager LocalRig { get; private set; }
 
     static GameObject Solid(string name, Vector3 position, Vector3 size, Transform parent = null)
     {
@@ -41,7 +41,7 @@ public static partial class Game
     }
 
     /// <summary>The player's rig at the origin facing +z, the head at 1.7 m, registered with BoneLib.</summary>
-    static void BuildRig()
+    public static void BuildRig()
     {
         var manager = new GameObject("[RigManager]").AddComponent<RigManager>();
         var root = manager.transform;
@@ -64,7 +64,7 @@ public static partial class Game
         manager.remapRigs = [physics, remap];
         manager.health = root.gameObject.AddComponent<Health>();
         manager.avatar = root.gameObject.AddComponent<Avatar>();
-        Rig = manager;
+        LocalRig = manager;
         Player.RigManager = manager;
     }
 }

@@ -103,9 +103,6 @@ namespace UnityEngine
             float t = MathF.Sqrt(1f + f.z - r.x - u.y) * 2f;
             return new((f.x + r.z) / t, (f.y + u.z) / t, 0.25f * t, (r.y - u.x) / t);
         }
-
-        /// <summary>Heading in degrees, clockwise from +z seen from above.</summary>
-        public float Yaw { get { var f = this * Vector3.forward; return MathF.Atan2(f.x, f.z) * Mathf.Rad2Deg; } }
     }
 
     public static class Mathf

@@ -16,10 +16,9 @@ namespace UnityEngine
 
     public class Texture : Object { }
 
-    public sealed class Texture2D(int width, int height, TextureFormat format, bool mipChain) : Texture
+    public sealed class Texture2D : Texture
     {
-        public int width => width;
-        public int height => height;
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { }
         public byte[] Data { get; private set; } = [];
         public void LoadRawTextureData(Il2CppStructArray<byte> data) => Data = data.Items;
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
@@ -28,7 +27,7 @@ namespace UnityEngine
     public sealed class Material(Shader shader) : Object
     {
         readonly Dictionary<string, Color> colors = new();
-        public Shader shader => shader;
+        public Shader shader { get; } = shader;
         public Texture mainTexture;
         public bool HasProperty(string property) => property is "_BaseColor" or "_Color";
         public void SetColor(string property, Color color) => colors[property] = color;
