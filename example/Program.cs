@@ -42,11 +42,14 @@ static string Run(string command, string[] args)
         case "stick": Stick(args[0], N(args[1]), N(args[2])); return "";
         case "look": Look(N(args[0]), N(args[1])); return "";
         case "jump": Jump(); return "";
+        case "fire": Fire(); return "";
+        case "reload": Reload(); return "";
+        case "hold": HoldItem(args[0]); return "";
         case "wait": Wait(N(args[0])); return "";
         case "scene": LoadScene(); return "Scene loaded.";
         case "state": return State();
         case "help":
-            return "menu PATH [VALUE] | tree | press BUTTON... | stick left|right X Y | look PITCH YAW | jump | wait SECONDS | scene | state | quit";
+            return "menu PATH [VALUE] | tree | press BUTTON... | stick left|right X Y | look PITCH YAW | jump | fire | reload | hold pistol|nothing | wait SECONDS | scene | state | quit";
         default: throw new ArgumentException($"Unknown command {command}.");
     }
 }

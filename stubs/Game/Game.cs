@@ -38,10 +38,37 @@ public static partial class Game
         foreach (var mod in mods) mod.OnSceneWasLoaded(1, "Level");
     }
 
+    static readonly Il2CppSLZ.Marrow.Data.CartridgeData Cartridge = new();
+    public static Gun Pistol { get; private set; }
+
     static void Build()
     {
         BuildLevel();
         BuildRig();
+        Cartridge.projectile.damageMultiplier = 1f;
+        AmmoInventory.Instance = new AmmoInventory();
+        Pistol = BuildPistol("Pistol", LocalRig.physicsRig.rightHand.transform.position);
+        HoldItem("pistol");
+    }
+
+    /// <summary>Puts the pistol in the right hand, or empties it.</summary>
+    public static void HoldItem(string item) =>
+        LocalRig.physicsRig.rightHand.m_CurrentAttachedGO = item == "pistol" ? Pistol.gameObject : null;
+
+    static Gun HeldGun => LocalRig.physicsRig.rightHand.m_CurrentAttachedGO?.GetComponent<Gun>();
+
+    /// <summary>Pulls the trigger of the gun in the right hand.</summary>
+    public static void Fire() => HeldGun?.Fire();
+
+    /// <summary>The game's reload: rounds from the ammo pouch fill the held gun's magazine.</summary>
+    public static void Reload()
+    {
+        if (HeldGun is not { } gun) return;
+        var magazine = gun._magState;
+        int taken = Math.Min(magazine.capacity - magazine.AmmoCount, AmmoInventory.Instance.cartridges);
+        AmmoInventory.Instance.RemoveCartridge(magazine.cartridge, taken);
+        magazine.AmmoCount += taken;
+        gun.PullCartridge();
     }
 
     /// <summary>One frame: time advances, the controllers report, the physics step runs, then the update.</summary>
@@ -128,6 +155,9 @@ public static partial class Game
         var colliders = LocalRig.GetComponentsInChildren<Collider>(true);
         var bodies = physics.GetComponentsInChildren<Rigidbody>(true);
         text.AppendLine($"rig: pelvis velocity {physics.torso.rbPelvis.velocity}, colliders enabled {colliders.Count(item => item.enabled)}/{colliders.Length}, kinematic bodies {bodies.Count(item => item.isKinematic)}/{bodies.Length}");
+        if (HeldGun is { } gun)
+            text.AppendLine($"gun: {gun.name} magazine {gun._magState.AmmoCount}/{gun._magState.capacity}, chambered {gun.chamberedCartridge is not null}, pouch {AmmoInventory.Instance.cartridges}, last shot damage {F(gun.lastShotDamage)}, body velocity {gun.GetComponent<Rigidbody>().velocity}, {F(gun.roundsPerMinute)} rpm / {F(gun.roundsPerSecond)} per s / {F(gun.fireDuration)} s");
+        else text.AppendLine("gun: nothing held");
         text.Append($"world: gravity {Physics.gravity}, time scale {F(Time.timeScale)}, fixed step {F(Time.fixedDeltaTime)}");
         return text.ToString();
     }

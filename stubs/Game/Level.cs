@@ -26,6 +26,18 @@ public static partial class Game
         Solid("Wall", new Vector3(0, 2.5f, 6.25f), new Vector3(100, 5, 0.5f));
     }
 
+    /// <summary>The game's pistol: a 10-round magazine, a round chambered, 600 rounds a minute.</summary>
+    public static Gun BuildPistol(string name, Vector3 position)
+    {
+        var pistol = Solid(name, position, new Vector3(0.05f, 0.15f, 0.2f));
+        pistol.AddComponent<Rigidbody>();
+        var gun = pistol.AddComponent<Gun>();
+        gun._magState = new MagazineState(Cartridge, 10);
+        gun.PullCartridge();
+        gun._magState.Refill();
+        return gun;
+    }
+
     static T Part<T>(string name, Transform parent, Vector3 position) where T : Component, new()
     {
         var part = new GameObject(name);
