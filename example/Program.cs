@@ -14,8 +14,10 @@ while ((line = Console.ReadLine()) is not null)
     if (words[0] == "quit") break;
     try
     {
-        if (Run(words[0], words[1..]) is { Length: > 0 } output) Console.WriteLine(output);
+        var output = Run(words[0], words[1..]);
         Frame();
+        // What a command shows is read after its frame, when the menu has caught up.
+        if (output() is { Length: > 0 } text) Console.WriteLine(text);
     }
     catch (Exception exception) when (exception is ArgumentException or FormatException or IndexOutOfRangeException)
     {
@@ -27,29 +29,34 @@ Console.WriteLine("Game closed.");
 
 static float N(string word) => float.Parse(word, CultureInfo.InvariantCulture);
 
-static string Run(string command, string[] args)
+static Func<string> Run(string command, string[] args)
 {
     switch (command)
     {
         case "menu":
             // The longest run of words that names an element is the path; the words after it are the value.
             for (int count = args.Length; count > 0; count--)
-                if (TryFind(string.Join(' ', args[..count])) is not null)
-                    return Use(string.Join(' ', args[..count]), count < args.Length ? string.Join(' ', args[count..]) : null);
+                if (TryFind(string.Join(' ', args[..count])) is { } element)
+                {
+                    Use(string.Join(' ', args[..count]), count < args.Length ? string.Join(' ', args[count..]) : null);
+                    return () => Describe(element);
+                }
             throw new ArgumentException($"No menu element {string.Join(' ', args)}.");
-        case "tree": return Tree();
-        case "press": Press(args); return "";
-        case "stick": Stick(args[0], N(args[1]), N(args[2])); return "";
-        case "look": Look(N(args[0]), N(args[1])); return "";
-        case "jump": Jump(); return "";
-        case "fire": Fire(); return "";
-        case "reload": Reload(); return "";
-        case "hold": HoldItem(args[0]); return "";
-        case "wait": Wait(N(args[0])); return "";
-        case "scene": LoadScene(); return "Scene loaded.";
-        case "state": return State();
+        case "tree": return Tree;
+        case "press": Press(args); return None;
+        case "stick": Stick(args[0], N(args[1]), N(args[2])); return None;
+        case "look": Look(N(args[0]), N(args[1])); return None;
+        case "jump": Jump(); return None;
+        case "fire": Fire(); return None;
+        case "reload": Reload(); return None;
+        case "hold": HoldItem(args[0]); return None;
+        case "wait": Wait(N(args[0])); return None;
+        case "scene": LoadScene(); return () => "Scene loaded.";
+        case "state": return State;
         case "help":
-            return "menu PATH [VALUE] | tree | press BUTTON... | stick left|right X Y | look PITCH YAW | jump | fire | reload | hold pistol|nothing | wait SECONDS | scene | state | quit";
+            return () => "menu PATH [VALUE] | tree | press BUTTON... | stick left|right X Y | look PITCH YAW | jump | fire | reload | hold pistol|nothing | wait SECONDS | scene | state | quit";
         default: throw new ArgumentException($"Unknown command {command}.");
     }
 }
+
+static string None() => "";

@@ -27,6 +27,8 @@ public static partial class Game
         MelonLogger.Lines.Clear();
         Menu.Initialize();
         held.Clear();
+        Il2CppSLZ.Marrow.Pool.AssetSpawner.Reset();
+        Il2CppSLZ.Marrow.Warehouse.AssetWarehouse.Instance = new(Content);
         if (AppDomain.CurrentDomain.GetAssemblies().Any(item => item.GetName().Name == "LabFusion")) Fusion(false);
         Build();
         foreach (var name in modNames)
@@ -84,6 +86,7 @@ public static partial class Game
             var pelvis = physics.torso.rbPelvis;
             pelvis.velocity = new Vector3(pelvis.velocity.x, 0, pelvis.velocity.z);
         }
+        Il2CppSLZ.Marrow.Pool.AssetSpawner.Pump();
         foreach (var mod in mods) mod.OnFixedUpdate();
         foreach (var mod in mods) mod.OnUpdate();
     }
@@ -159,6 +162,13 @@ public static partial class Game
             text.AppendLine($"gun: {gun.name} magazine {gun._magState.AmmoCount}/{gun._magState.capacity}, chambered {gun.chamberedCartridge is not null}, pouch {AmmoInventory.Instance.cartridges}, last shot damage {F(gun.lastShotDamage)}, body velocity {gun.GetComponent<Rigidbody>().velocity}, {F(gun.roundsPerMinute)} rpm / {F(gun.roundsPerSecond)} per s / {F(gun.fireDuration)} s");
         else text.AppendLine("gun: nothing held");
         text.Append($"world: gravity {Physics.gravity}, time scale {F(Time.timeScale)}, fixed step {F(Time.fixedDeltaTime)}");
+        foreach (var item in Spawned)
+        {
+            var place = item.transform;
+            var behaviours = item.GetComponent<Il2CppSLZ.Marrow.PuppetMasta.PuppetMaster>()?.behaviours;
+            text.Append($"\nobject: {item.name} at {place.position} yaw {F(MathF.Round(MathF.Atan2(place.forward.x, place.forward.z) * Mathf.Rad2Deg, 1))} scale {F(place.localScale.x)}, kinematic {item.GetComponent<Rigidbody>().isKinematic}");
+            if (behaviours is not null) text.Append($", behaviours {(behaviours.All(behaviour => behaviour.enabled) ? "on" : "off")}");
+        }
         return text.ToString();
     }
 }

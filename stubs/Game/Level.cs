@@ -1,6 +1,7 @@
 // Stand-in for the game itself: its level, the player's rig and content, built as the game builds them.
 using BoneLib;
 using Il2CppSLZ.Marrow;
+using Il2CppSLZ.Marrow.Warehouse;
 using UnityEngine;
 
 namespace Game;
@@ -37,6 +38,21 @@ public static partial class Game
         gun._magState.Refill();
         return gun;
     }
+
+    /// <summary>The warehouse's crates: props, a firearm, a melee weapon, an NPC and a vehicle.</summary>
+    static readonly Il2CppSLZ.Marrow.Warehouse.Crate[] Content =
+    [
+        new SpawnableCrate("Game.Content.Spawnable.Ball", "Ball", "Prop"),
+        new SpawnableCrate("Game.Content.Spawnable.Barrel", "Barrel", "Prop"),
+        new SpawnableCrate("Game.Content.Spawnable.WoodenCrate", "Wooden Crate", "Prop"),
+        new SpawnableCrate("Game.Content.Spawnable.Pistol", "Pistol", "Weapon", "Pistol"),
+        new SpawnableCrate("Game.Content.Spawnable.Sword", "Sword", "Weapon", "Melee"),
+        new SpawnableCrate("Game.Content.Spawnable.Skeleton", "Skeleton", "NPC"),
+        new SpawnableCrate("Game.Content.Spawnable.Cart", "Go-Kart", "Vehicle"),
+    ];
+
+    /// <summary>The objects the spawner built that are out of their pool.</summary>
+    public static Il2CppSLZ.Marrow.Pool.Poolee[] Spawned => GameObject.FindObjectsOfType<Il2CppSLZ.Marrow.Pool.Poolee>();
 
     static T Part<T>(string name, Transform parent, Vector3 position) where T : Component, new()
     {

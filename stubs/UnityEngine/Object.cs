@@ -41,6 +41,10 @@ namespace UnityEngine
             target.Self._destroyed = true;
         }
 
+        /// <summary>The components of a type on every active object.</summary>
+        public static T[] FindObjectsOfType<T>() where T : Component =>
+            Live.Where(item => item.activeInHierarchy).SelectMany(item => item.Components.OfType<T>()).ToArray();
+
         public static void DontDestroyOnLoad(Object target)
         {
             var gameObject = target as GameObject ?? (target as Component)?.gameObject;
