@@ -51,10 +51,11 @@ static Func<string> Run(string command, string[] args)
         case "reload": Reload(); return None;
         case "hold": HoldItem(args[0]); return None;
         case "wait": Wait(N(args[0])); return None;
+        case "fusion": Fusion(args[0] == "on"); return None;
         case "scene": LoadScene(); return () => "Scene loaded.";
         case "state": return State;
         case "help":
-            return () => "menu PATH [VALUE] | tree | press BUTTON... | stick left|right X Y | look PITCH YAW | jump | fire | reload | hold pistol|nothing | wait SECONDS | scene | state | quit";
+            return () => "menu PATH [VALUE] | tree | press BUTTON... | stick left|right X Y | look PITCH YAW | jump | fire | reload | hold pistol|nothing | wait SECONDS | scene | fusion on|off | state | quit";
         default: throw new ArgumentException($"Unknown command {command}.");
     }
 }

@@ -127,6 +127,8 @@ public static partial class Game
     public static void LoadScene(string sceneName = "Level")
     {
         HelperMethods.Loading = true;
+        // The loading screen shows for a frame while the old scene is still there.
+        Frame();
         UnityEngine.SceneManagement.SceneManager.LoadScene(sceneName);
         Build();
         foreach (var mod in mods) mod.OnSceneWasLoaded(1, sceneName);
