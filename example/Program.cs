@@ -46,6 +46,8 @@ static Func<string> Run(string command, string[] args)
         case "press": Press(args); return None;
         case "stick": Stick(args[0], N(args[1]), N(args[2])); return None;
         case "look": Look(N(args[0]), N(args[1])); return None;
+        case "point": Point(N(args[0]), N(args[1])); return None;
+        case "panel": return () => string.Join('\n', PanelText());
         case "jump": Jump(); return None;
         case "fire": Fire(); return None;
         case "reload": Reload(); return None;
@@ -55,7 +57,7 @@ static Func<string> Run(string command, string[] args)
         case "scene": LoadScene(); return () => "Scene loaded.";
         case "state": return State;
         case "help":
-            return () => "menu PATH [VALUE] | tree | press BUTTON... | stick left|right X Y | look PITCH YAW | jump | fire | reload | hold pistol|nothing | wait SECONDS | scene | fusion on|off | state | quit";
+            return () => "menu PATH [VALUE] | tree | press BUTTON... | stick left|right X Y | look PITCH YAW | point X Y | panel | jump | fire | reload | hold pistol|nothing | wait SECONDS | scene | fusion on|off | state | quit";
         default: throw new ArgumentException($"Unknown command {command}.");
     }
 }
