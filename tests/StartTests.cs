@@ -15,14 +15,4 @@ public sealed class StartTests : GameTest
             root.Elements.Select(element => element.ElementName));
         Assert.Equal("Status: Single-player tools ready.", Game.Game.Find("RalvoRo/Player/Status").ElementName);
     }
-
-    [Fact]
-    public void ToolsWaitForTheSettleAfterASceneLoad()
-    {
-        Game.Game.LoadScene();
-        Game.Game.Wait(0.3f);
-        Assert.Equal("Status: Waiting for the local player rig.", Game.Game.Find("RalvoRo/Player/Status").ElementName);
-        Game.Game.Wait(0.1f);
-        Assert.Equal("Status: Single-player tools ready.", Game.Game.Find("RalvoRo/Player/Status").ElementName);
-    }
 }

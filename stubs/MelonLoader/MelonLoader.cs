@@ -29,7 +29,6 @@ namespace MelonLoader
 
     public abstract class MelonMod
     {
-        public MelonInfoAttribute Info { get; private set; }
         public MelonLogger.Instance LoggerInstance { get; private set; }
         public HarmonyLib.Harmony HarmonyInstance { get; private set; }
 
@@ -45,7 +44,6 @@ namespace MelonLoader
             var info = assembly.GetCustomAttribute<MelonInfoAttribute>()
                 ?? throw new InvalidOperationException($"{assembly.GetName().Name} has no MelonInfo.");
             var mod = (MelonMod)Activator.CreateInstance(info.SystemType);
-            mod.Info = info;
             mod.LoggerInstance = new MelonLogger.Instance(info.Name);
             mod.HarmonyInstance = new HarmonyLib.Harmony($"{info.Author}.{info.Name}");
             return mod;

@@ -20,7 +20,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
     public sealed class Il2CppStructArray<T>(T[] items) where T : struct
     {
         public T[] Items { get; } = items;
-        public int Length => Items.Length;
     }
 }
 
