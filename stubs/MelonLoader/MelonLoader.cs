@@ -82,7 +82,7 @@ namespace MelonLoader
         public static MelonPreferences_Category CreateCategory(string identifier, string displayName)
         {
             categories.RemoveAll(category => category.Identifier == identifier);
-            var created = new MelonPreferences_Category(identifier, displayName);
+            var created = new MelonPreferences_Category(identifier, displayName, Saved(identifier));
             categories.Add(created);
             return created;
         }
@@ -115,7 +115,8 @@ namespace MelonLoader
         }
     }
 
-    public sealed class MelonPreferences_Category(string identifier, string displayName)
+    /// <summary>Saved is the category's table in the file as it was when the category was made.</summary>
+    public sealed class MelonPreferences_Category(string identifier, string displayName, TomlTable saved)
     {
         internal readonly List<MelonPreferences_Entry> Entries = new();
         public string Identifier { get; } = identifier;
@@ -124,7 +125,7 @@ namespace MelonLoader
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T defaultValue)
         {
             var entry = new MelonPreferences_Entry<T>(identifier, defaultValue);
-            if (MelonPreferences.Saved(Identifier) is { } table) entry.Load(table);
+            if (saved is not null) entry.Load(saved);
             Entries.Add(entry);
             return entry;
         }
