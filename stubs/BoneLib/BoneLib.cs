@@ -93,7 +93,6 @@ namespace BoneLib.BoneMenu
     public sealed class FloatElement(string name, Color color, float value, float increment, float min, float max, Action<float> callback) : Element(name, color)
     {
         public float Value { get; set; } = value;
-        public float Increment => increment;
         public void Set(float value)
         {
             Value = Math.Clamp(value, min, max);

@@ -145,6 +145,9 @@ public static partial class Game
     /// <summary>Loads the Fusion mod if it is not yet loaded, and puts the player in a server or out of it.</summary>
     public static void Fusion(bool server) => LabFusion.Network.NetworkInfo.HasServer = server;
 
+    /// <summary>Heading in degrees, clockwise from +z seen from above.</summary>
+    static float Yaw(Vector3 forward) => MathF.Atan2(forward.x, forward.z) * Mathf.Rad2Deg;
+
     static string F(float value) => (value == 0 ? 0 : value).ToString("0.##", CultureInfo.InvariantCulture);
 
     /// <summary>What the game holds: the player, the world, the held gun and the tracked objects.</summary>
@@ -155,7 +158,7 @@ public static partial class Game
         var head = physics.head;
         var forward = head.forward;
         var health = LocalRig.health;
-        text.AppendLine($"player: position {physics.centerOfPressure.position}, head {head.position} pitch {F(-MathF.Asin(forward.y) * Mathf.Rad2Deg)} yaw {F(MathF.Atan2(forward.x, forward.z) * Mathf.Rad2Deg)}, grounded {physics.physG.isGrounded}");
+        text.AppendLine($"player: position {physics.centerOfPressure.position}, head {head.position} pitch {F(-MathF.Asin(forward.y) * Mathf.Rad2Deg)} yaw {F(Yaw(forward))}, grounded {physics.physG.isGrounded}");
         text.AppendLine($"health: {health.healthMode} {F(health.curr_Health)}/{F(health.max_Health)}{(health.alive ? "" : " dead")}, avatar speed {F(LocalRig.avatar._speed)}");
         var colliders = LocalRig.GetComponentsInChildren<Collider>(true);
         var bodies = physics.GetComponentsInChildren<Rigidbody>(true);
@@ -168,7 +171,7 @@ public static partial class Game
         {
             var place = item.transform;
             var behaviours = item.GetComponent<Il2CppSLZ.Marrow.PuppetMasta.PuppetMaster>()?.behaviours;
-            text.Append($"\nobject: {item.name} at {place.position} yaw {F(MathF.Round(MathF.Atan2(place.forward.x, place.forward.z) * Mathf.Rad2Deg, 1))} scale {F(place.localScale.x)}, kinematic {item.GetComponent<Rigidbody>().isKinematic}");
+            text.Append($"\nobject: {item.name} at {place.position} yaw {F(MathF.Round(Yaw(place.forward), 1))} scale {F(place.localScale.x)}, kinematic {item.GetComponent<Rigidbody>().isKinematic}");
             if (behaviours is not null) text.Append($", behaviours {(behaviours.All(behaviour => behaviour.enabled) ? "on" : "off")}");
         }
         return text.ToString();

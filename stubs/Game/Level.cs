@@ -40,7 +40,7 @@ public static partial class Game
     }
 
     /// <summary>The warehouse's crates: props, a firearm, a melee weapon, an NPC and a vehicle.</summary>
-    static readonly Il2CppSLZ.Marrow.Warehouse.Crate[] Content =
+    static readonly Crate[] Content =
     [
         new SpawnableCrate("Game.Content.Spawnable.Ball", "Ball", "Prop"),
         new SpawnableCrate("Game.Content.Spawnable.Barrel", "Barrel", "Prop"),
@@ -64,8 +64,7 @@ public static partial class Game
 
     static Rigidbody Body(string name, Transform parent, Vector3 position, Vector3 size)
     {
-        var body = Solid(name, position, size, parent).AddComponent<Rigidbody>();
-        return body;
+        return Solid(name, position, size, parent).AddComponent<Rigidbody>();
     }
 
     /// <summary>The player's rig at the origin facing +z, the head at 1.7 m, registered with BoneLib.</summary>

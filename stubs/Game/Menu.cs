@@ -62,15 +62,15 @@ public static partial class Game
     public static string Tree()
     {
         var text = new StringBuilder();
-        void Walk(Page page, int depth)
+        void List(Page page, int depth)
         {
             foreach (var element in page.Elements)
             {
                 text.Append(' ', depth * 2).AppendLine(Describe(element));
-                if (element is Page child) Walk(child, depth + 1);
+                if (element is Page child) List(child, depth + 1);
             }
         }
-        Walk(Page.Root, 0);
+        List(Page.Root, 0);
         return text.ToString().TrimEnd();
     }
 }
