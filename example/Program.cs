@@ -24,7 +24,10 @@ while ((line = Console.ReadLine()) is not null)
         Console.WriteLine("? " + exception.Message);
     }
 }
+// What the mod hands back when it is unloaded: the game's state and the menu as it left them.
 Quit();
+Console.WriteLine(State());
+Console.WriteLine(Tree());
 Console.WriteLine("Game closed.");
 
 static float N(string word) => float.Parse(word, CultureInfo.InvariantCulture);
@@ -49,6 +52,7 @@ static Func<string> Run(string command, string[] args)
         case "point": Point(N(args[0]), N(args[1])); return None;
         case "panel": return () => string.Join('\n', PanelText());
         case "jump": Jump(); return None;
+        case "hurt": Hurt(N(args[0])); return None;
         case "fire": Fire(); return None;
         case "reload": Reload(); return None;
         case "hold": HoldItem(args[0]); return None;
@@ -57,7 +61,7 @@ static Func<string> Run(string command, string[] args)
         case "scene": LoadScene(); return () => "Scene loaded.";
         case "state": return State;
         case "help":
-            return () => "menu PATH [VALUE] | tree | press BUTTON... | stick left|right X Y | look PITCH YAW | point X Y | panel | jump | fire | reload | hold pistol|nothing | wait SECONDS | scene | fusion on|off | state | quit";
+            return () => "menu PATH [VALUE] | tree | press BUTTON... | stick left|right X Y | look PITCH YAW | point X Y | panel | jump | hurt AMOUNT | fire | reload | hold pistol|nothing | wait SECONDS | scene | fusion on|off | state | quit";
         default: throw new ArgumentException($"Unknown command {command}.");
     }
 }

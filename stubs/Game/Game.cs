@@ -124,6 +124,15 @@ public static partial class Game
         if (grounded && !LocalRig.physicsRig.physG.isGrounded) landAt = Time.unscaledTime + 2 * RemapRig.JumpSpeed / -Physics.gravity.y;
     }
 
+    /// <summary>The game's damage to the local player: none when invincible, and at 0 health the player is dead.</summary>
+    public static void Hurt(float amount)
+    {
+        var health = LocalRig.health;
+        if (health.healthMode == Health.HealthMode.Invincible) return;
+        health.curr_Health = Math.Max(0, health.curr_Health - amount);
+        if (health.curr_Health == 0) health.alive = false;
+    }
+
     public static void LoadScene(string sceneName = "Level")
     {
         HelperMethods.Loading = true;
