@@ -53,7 +53,7 @@ public static partial class Game
     {
         Page page => page.ElementName + "/",
         BoolElement toggle => $"{toggle.ElementName} = {(toggle.Value ? "ON" : "OFF")}",
-        FloatElement number => $"{number.ElementName} = {number.Value.ToString("0.##", CultureInfo.InvariantCulture)}",
+        FloatElement number => $"{number.ElementName} = {F(number.Value)}",
         StringElement text => $"{text.ElementName} = \"{text.Value}\"",
         _ => element.ElementName,
     };

@@ -58,8 +58,7 @@ namespace UnityEngine
         public const int DefaultRaycastLayers = -5;
         public static Vector3 gravity = new(0, -9.81f, 0);
 
-        static IEnumerable<Collider> Colliders(QueryTriggerInteraction triggers) => Object.Live
-            .Where(item => item.activeInHierarchy).SelectMany(item => item.Components.OfType<Collider>())
+        static IEnumerable<Collider> Colliders(QueryTriggerInteraction triggers) => Object.FindObjectsOfType<Collider>()
             .Where(item => item.enabled && !(item.isTrigger && triggers == QueryTriggerInteraction.Ignore));
 
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction triggers)
