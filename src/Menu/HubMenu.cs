@@ -253,6 +253,8 @@ internal sealed class HubMenu
 	{
 		if (root is not null) Page.Root.RemovePage(root);
 		root = null;
+		// Lets the next TryAttach sync its new elements even when nothing changed meanwhile.
+		boneRevision = -1;
 		// Drops closures bound to the removed elements so the next TryAttach starts from an empty
 		// list.
 		syncBone.Clear();

@@ -397,7 +397,7 @@ internal sealed class VrPanel : IDisposable
             return;
         }
 
-        int pageCount = (section.Rows.Length + RowsPerPage - 1) / RowsPerPage;
+        int pageCount = Math.Max(1, (section.Rows.Length + RowsPerPage - 1) / RowsPerPage);
         pageIndex = Mathf.Clamp(pageIndex, 0, pageCount - 1);
         pagination!.SetText($"{pageIndex + 1} / {pageCount}");
         pageBack!.sharedMaterial = pageIndex > 0 ? selected : raised;
