@@ -61,38 +61,38 @@ namespace RalvoRo.Features
 			release = new List<Component>(2);
 		}
 
-		internal Boolean CanReserve
+		internal bool CanReserve
 		{
 			get;
 			private set;
 		}
 
-		internal Boolean CanMagazine
+		internal bool CanMagazine
 		{
 			get;
 			private set;
 		}
 
 		// Late AddForceAtPosition filtering can make no-recoil work.
-		internal Boolean CanRecoil
+		internal bool CanRecoil
 		{
 			get;
 			private set;
 		}
 
 		// Projectile damage is global, so attribution and restoration are required.
-		internal Boolean CanDamage
+		internal bool CanDamage
 		{
 			get;
 			private set;
 		}
 
-		internal Boolean CanRapid => gunChild != null && roundsPerMinute != null && roundsPerSecond != null
+		internal bool CanRapid => gunChild != null && roundsPerMinute != null && roundsPerSecond != null
 			&& fireDuration != null && setRoundsPerMinute != null && setRoundsPerSecond != null && setFireDuration != null;
 
-		internal Boolean CanReload => CanMagazine && ammo != null;
+		internal bool CanReload => CanMagazine && ammo != null;
 
-		internal Boolean CanInspect => gunChild != null;
+		internal bool CanInspect => gunChild != null;
 
 		internal void Bind(Harmony harmony) // Patch exact game members directly.
 		{
@@ -123,7 +123,7 @@ namespace RalvoRo.Features
 			setRoundsPerSecond = GameApi.Write<float>(gun, "roundsPerSecond");
 			setFireDuration = GameApi.Write<float>(gun, "fireDuration");
 			if (cartridgeType != null && inventoryInstance != null)
-				CanReserve = Hook(harmony, GameApi.Method(inventory, "RemoveCartridge", cartridgeType, typeof(Int32)), nameof(KeepReserve));
+				CanReserve = Hook(harmony, GameApi.Method(inventory, "RemoveCartridge", cartridgeType, typeof(int)), nameof(KeepReserve));
 
 			if (gunChild == null) return;
 			if (refill != null && magState != null)
@@ -142,8 +142,8 @@ namespace RalvoRo.Features
 		/// Returns false for a missing target or a failed patch, so that feature stays off rather
 		/// than throwing.
 		/// </summary>
-		private static Boolean Hook(Harmony harmony, System.Reflection.MethodInfo target, String prefix = null, String postfix = null,
-			String finalizer = null)
+		private static bool Hook(Harmony harmony, System.Reflection.MethodInfo target, string prefix = null, string postfix = null,
+			string finalizer = null)
 		{
 			if (target == null) return false;
 			try
@@ -158,7 +158,7 @@ namespace RalvoRo.Features
 			}
 		}
 
-		private static HarmonyMethod Patch(String name)
+		private static HarmonyMethod Patch(string name)
 		{
 			return name == null ? null : new HarmonyMethod(typeof(WeaponTools), name);
 		}
@@ -206,7 +206,7 @@ namespace RalvoRo.Features
 				: null;
 		}
 
-		private Boolean LocalGun(object instance)
+		private bool LocalGun(object instance)
 		{
 			// A destroyed Unity component compares equal to null, so it never counts as held.
 			return instance is Component gun && gun != null && (gun == leftGun || gun == rightGun);
@@ -216,7 +216,7 @@ namespace RalvoRo.Features
 		/// Harmony prefix: returning false skips RemoveCartridge, so reserve ammo is kept only for
 		/// the singleton inventory.
 		/// </summary>
-		private static Boolean KeepReserve(object __instance)
+		private static bool KeepReserve(object __instance)
 		{
 			var self = active;
 			return self == null || !self.settings.Reserve.On || !self.gameplayAllowed() || !PlayerTools.SameObject(__instance, self.inventoryInstance?.Invoke(null));
@@ -235,7 +235,7 @@ namespace RalvoRo.Features
 		/// With onlyEmpty, the magazine refills only at exactly 0 rounds. If the ammo reader is
 		/// missing, the comparison is false and nothing refills.
 		/// </summary>
-		private void TryRefill(object gun, Boolean onlyEmpty)
+		private void TryRefill(object gun, bool onlyEmpty)
 		{
 			if (!GameApi.Alive(gun) || !(magState?.Invoke(gun) is { } mag)) return;
 			if ((!onlyEmpty || ammo?.Invoke(mag) == 0)) refill?.Invoke(mag);
@@ -295,7 +295,7 @@ namespace RalvoRo.Features
 			// baseline.
 			var baseline = modifiedRates.TryGetValue(gun, out var tracked) && tracked.Modified == game ? tracked.Game : game;
 			// A zero or non-finite rpm would make 60 / rpm invalid.
-			if (!Single.IsFinite(baseline.Rpm) || baseline.Rpm <= 0f) return;
+			if (!float.IsFinite(baseline.Rpm) || baseline.Rpm <= 0f) return;
 			var rpm = baseline.Rpm * settings.FireRate.Value;
 			// Example: 600 rpm at 2x gives 1200 rpm, 20 rounds per second and a 0.05 s duration.
 			var modified = new FireRate(rpm, rpm / 60f, 60f / rpm); // fire rate plus its mandatory delay
@@ -333,7 +333,7 @@ namespace RalvoRo.Features
 			foreach (var gun in modifiedRates.Keys.ToArray()) RestoreRate(gun);
 		}
 
-		internal String Describe()
+		internal string Describe()
 		{
 			// The right hand wins when both hands hold a gun.
 			var gun = rightGun != null ? rightGun : leftGun;
@@ -349,8 +349,8 @@ namespace RalvoRo.Features
 			recoilScope = null;
 		}
 
-		private readonly record struct FireRate(Single Rpm, Single RoundsPerSecond, Single Duration);
+		private readonly record struct FireRate(float Rpm, float RoundsPerSecond, float Duration);
 
-		private record struct ShotState(Transform Previous, object Projectile, Single Damage);
+		private record struct ShotState(Transform Previous, object Projectile, float Damage);
 	}
 }

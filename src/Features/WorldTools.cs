@@ -13,8 +13,8 @@ namespace RalvoRo.Features
 		/// </summary>
 		private readonly HubSettings settings;
 		private Vector3 gravity, lastGravity;
-		private Single time, lastTime, fixedTime, lastFixedTime;
-		private Boolean gravityApplied, timeApplied;
+		private float time, lastTime, fixedTime, lastFixedTime;
+		private bool gravityApplied, timeApplied;
 
 		public WorldTools(HubSettings settings)
 		{
