@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace RalvoRo.Core;
 
-internal sealed class HubRuntime(MelonLogger.Instance log, HarmonyLib.Harmony harmony) : IDisposable
+internal sealed class HubRuntime(MelonLogger.Instance log, Harmony harmony) : IDisposable
 {
     readonly MelonLogger.Instance _log = log;
     readonly Harmony _harmony = harmony;
@@ -48,7 +48,7 @@ internal sealed class HubRuntime(MelonLogger.Instance log, HarmonyLib.Harmony ha
             // Set last, so Update never runs with a feature left unassigned; any throw above
             // leaves the runtime disabled.
             ready = true;
-            _log.Msg($"RalvoRo 0.2.3: jump={player.CanJump}, flight={player.CanFly}, weapon hooks={weapons.CanMagazine}, warehouse={spawn.CanBrowse}, pooled spawn={spawn.CanSpawn}, XR input={player.CanInput}.");
+            _log.Msg($"RalvoRo {Main.Version}: jump={player.CanJump}, flight={player.CanFly}, weapon hooks={weapons.CanMagazine}, warehouse={spawn.CanBrowse}, pooled spawn={spawn.CanSpawn}, XR input={player.CanInput}.");
         }
         catch (Exception exception)
         {

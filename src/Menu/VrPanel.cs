@@ -279,7 +279,7 @@ internal sealed class VrPanel : IDisposable
         Tile(panel, 0, -0.268f, 1.025f, 0.0014f, -0.005f, border!);
         Text(panel, -0.509f, 0.294f, "RalvoRo", 0.032f, Bright, TextAnchor.MiddleLeft);
         Tile(panel, 0.438f, 0.294f, 0.156f, 0.035f, -0.005f, raised!, 0.017f);
-        Text(panel, 0.438f, 0.294f, "QUEST  0.2.3", 0.012f, Muted, TextAnchor.MiddleCenter);
+        Text(panel, 0.438f, 0.294f, $"QUEST  {Main.Version}", 0.012f, Muted, TextAnchor.MiddleCenter);
 
         for (int tab = 0; tab < Icons.Length; tab++)
         {
