@@ -22,7 +22,7 @@ internal sealed class SpawnTools
     {
         internal readonly List<Rigidbody> Frozen = new();
         internal readonly List<Behaviour> Paused = new();
-        internal SpawnTools.Crate Crate { get; }
+        internal Crate Crate { get; }
         internal Component Poolee { get; }
         internal Transform OriginalTransform { get; }
         internal Vector3 Origin { get; }
@@ -30,7 +30,7 @@ internal sealed class SpawnTools
         internal Vector3 Scale { get; }
         internal bool IsFrozen;
         internal bool Transformed;
-        public Spawned(SpawnTools.Crate crate, Component poolee)
+        public Spawned(Crate crate, Component poolee)
         {
             Crate = crate;
             Poolee = poolee;
@@ -46,7 +46,7 @@ internal sealed class SpawnTools
     private readonly List<Crate> matches = new();
     private readonly List<Spawned> tracked = new();
     private readonly Dictionary<string, object> registered = new(StringComparer.Ordinal);
-    private readonly ConcurrentQueue<(Crate,Component,int,int)> completed = new();
+    private readonly ConcurrentQueue<(Crate Crate,Component Poolee,int Epoch,int NpcEpoch)> completed = new();
     private Func<object,object> warehouse,crateBarcode,getAwaiter;
     private Func<object,string> title,barcodeValue;
     private Func<object,object> tags,puppetBehaviours;
@@ -77,40 +77,40 @@ internal sealed class SpawnTools
     {
         // The Harmony prefix is static, so it reaches this instance through this field.
         active = this;
-        var mWarehouse = GameApi.Marrow("Warehouse.AssetWarehouse");
-        var mapCrate = GameApi.Marrow("Warehouse.SpawnableCrate");
-        var mapBarcode = GameApi.MemberType(mapCrate,"Barcode");
-        var mapData = GameApi.Marrow("Data.Spawnable");
-        var mapCrateReference = GameApi.Marrow("Warehouse.SpawnableCrateReference");
-        var mapSpawner = GameApi.Marrow("Pool.AssetSpawner");
-        var mapPoolee = GameApi.Marrow("Pool.Poolee");
-        var mapPuppet = GameApi.Marrow("PuppetMasta.PuppetMaster");
-        warehouse = GameApi.Read<object>(mWarehouse,"Instance");
-        crateBarcode = GameApi.Read<object>(mapCrate,"Barcode");
-        barcodeValue = GameApi.Read<string>(mapBarcode,"ID");
-        title = GameApi.Read<string>(mapCrate,"Title");
-        tags = GameApi.Read<object>(mapCrate,"Tags");
-        puppet = GameApi.ComponentLookup(mapPuppet,false);
-        puppetBehaviours = GameApi.Read<object>(mapPuppet,"behaviours");
-        if (mapCrate != null)
-            list = mWarehouse?.GetMethods().Where(method=>method.Name=="GetCrates" && method.IsGenericMethodDefinition && method.GetGenericArguments().Length==1 && method.GetParameters().All(parameter=>parameter.HasDefaultValue))
-                .OrderBy(method=>method.GetParameters().Length).FirstOrDefault()?.MakeGenericMethod(mapCrate);
-        if (mapData is null || mapCrateReference is null || mapPoolee is null) return;
-        crateReference = mapCrateReference.GetConstructor(new[] {typeof(string)});
-        spawnable = mapData.GetConstructor(Type.EmptyTypes);
-        setCrate = GameApi.WriteBoxed(mapData,"crateRef");
-        register = GameApi.Method(mapSpawner,"Register",mapData);
-        var preferred = new[] {mapData,typeof(Vector3),typeof(Quaternion),typeof(Il2CppSystem.Nullable<Vector3>),typeof(Transform),typeof(bool),typeof(Il2CppSystem.Nullable<int>),typeof(Il2CppSystem.Action<GameObject>),typeof(Il2CppSystem.Action<GameObject>)};
+        var warehouseType = GameApi.Marrow("Warehouse.AssetWarehouse");
+        var crateType = GameApi.Marrow("Warehouse.SpawnableCrate");
+        var barcodeType = GameApi.MemberType(crateType,"Barcode");
+        var spawnableType = GameApi.Marrow("Data.Spawnable");
+        var crateReferenceType = GameApi.Marrow("Warehouse.SpawnableCrateReference");
+        var spawnerType = GameApi.Marrow("Pool.AssetSpawner");
+        var pooleeType = GameApi.Marrow("Pool.Poolee");
+        var puppetType = GameApi.Marrow("PuppetMasta.PuppetMaster");
+        warehouse = GameApi.Read<object>(warehouseType,"Instance");
+        crateBarcode = GameApi.Read<object>(crateType,"Barcode");
+        barcodeValue = GameApi.Read<string>(barcodeType,"ID");
+        title = GameApi.Read<string>(crateType,"Title");
+        tags = GameApi.Read<object>(crateType,"Tags");
+        puppet = GameApi.ComponentLookup(puppetType,false);
+        puppetBehaviours = GameApi.Read<object>(puppetType,"behaviours");
+        if (crateType != null)
+            list = warehouseType?.GetMethods().Where(method=>method.Name=="GetCrates" && method.IsGenericMethodDefinition && method.GetGenericArguments().Length==1 && method.GetParameters().All(parameter=>parameter.HasDefaultValue))
+                .OrderBy(method=>method.GetParameters().Length).FirstOrDefault()?.MakeGenericMethod(crateType);
+        if (spawnableType is null || crateReferenceType is null || pooleeType is null) return;
+        crateReference = crateReferenceType.GetConstructor(new[] {typeof(string)});
+        spawnable = spawnableType.GetConstructor(Type.EmptyTypes);
+        setCrate = GameApi.WriteBoxed(spawnableType,"crateRef");
+        register = GameApi.Method(spawnerType,"Register",spawnableType);
+        var preferred = new[] {spawnableType,typeof(Vector3),typeof(Quaternion),typeof(Il2CppSystem.Nullable<Vector3>),typeof(Transform),typeof(bool),typeof(Il2CppSystem.Nullable<int>),typeof(Il2CppSystem.Action<GameObject>),typeof(Il2CppSystem.Action<GameObject>)};
         // This prefers the overload with an extra trailing callback and falls back to the
         // nine-parameter form.
-        spawnAsync = GameApi.Method(mapSpawner,"SpawnAsync",preferred.Append(typeof(Il2CppSystem.Action<GameObject>)).ToArray())
-                     ?? GameApi.Method(mapSpawner,"SpawnAsync",preferred);
+        spawnAsync = GameApi.Method(spawnerType,"SpawnAsync",preferred.Append(typeof(Il2CppSystem.Action<GameObject>)).ToArray())
+                     ?? GameApi.Method(spawnerType,"SpawnAsync",preferred);
         var awaiter = GameApi.Method(spawnAsync?.ReturnType,"GetAwaiter");
         getAwaiter = GameApi.Call<object>(awaiter);
         getResult = GameApi.Call<Component>(GameApi.Method(awaiter?.ReturnType,"GetResult"));
         onCompleted = GameApi.Method(awaiter?.ReturnType,"OnCompleted",typeof(Il2CppSystem.Action));
-        despawn = GameApi.Action(GameApi.Method(mapPoolee,"Despawn"));
-        var hook = GameApi.Unique(mapPoolee,"OnDespawnEvent");
+        despawn = GameApi.Action(GameApi.Method(pooleeType,"Despawn"));
+        var hook = GameApi.Unique(pooleeType,"OnDespawnEvent");
         // CanSpawn becomes true only when every reflected member resolved and the despawn hook
         // patched successfully.
         if (hook is null || despawn is null || !CanBrowse || spawnAsync is null || getAwaiter is null || getResult is null || onCompleted is null || crateReference is null || spawnable is null || setCrate is null || register is null) return;
@@ -284,14 +284,14 @@ internal sealed class SpawnTools
             changed = true;
             // Only completions from the current epoch decrement pending, because a full cleanup or
             // scene change has already reset pending to zero for older requests.
-            if (result.Item3 == epoch) pending = Math.Max(0,pending-1);
-            if (result.Item2 == null) continue;
+            if (result.Epoch == epoch) pending = Math.Max(0,pending-1);
+            if (result.Poolee == null) continue;
             // A result is despawned if it comes from an older epoch, if it is an NPC requested
             // before the last NPC-only cleanup, or if gameplay is not currently allowed.
-            if (result.Item3 != epoch || (result.Item1.Category == Kind.NPCs && result.Item4 != npcEpoch) || !allowGameplay) despawn?.Invoke(result.Item2);
+            if (result.Epoch != epoch || (result.Crate.Category == Kind.NPCs && result.NpcEpoch != npcEpoch) || !allowGameplay) despawn?.Invoke(result.Poolee);
             else
             {
-                tracked.Add(new Spawned(result.Item1,result.Item2));
+                tracked.Add(new Spawned(result.Crate,result.Poolee));
                 trackedIndex = tracked.Count-1;
             }
         }
