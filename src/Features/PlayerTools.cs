@@ -110,53 +110,53 @@ internal sealed class PlayerTools
     internal void Bind(Harmony harmony)
     {
         active = this;
-        Type RigManager = GameApi.Marrow("RigManager");
-        Type PhysicsRig = GameApi.Marrow("PhysicsRig");
-        Type Controller = GameApi.MemberType(typeof(Player), "LeftController");
-        Type Hand = GameApi.MemberType(typeof(Player), "LeftHand");
-        Type Health = GameApi.MemberType(RigManager, "health");
-        Type Avatar = GameApi.MemberType(RigManager, "avatar");
-        Type Rig = GameApi.Marrow("Rig");
-        Type SimpleTransform = GameApi.Marrow("Utilities.SimpleTransform");
-        Type Torso = GameApi.MemberType(PhysicsRig, "torso");
-        Type Grounder = GameApi.MemberType(PhysicsRig, "physG");
-        getHealth = GameApi.Read<object>(RigManager, "health");
-        getAvatar = GameApi.Read<object>(RigManager, "avatar");
-        getAttached = GameApi.Read<object>(Hand, "m_CurrentAttachedGO");
-        getGrounder = GameApi.Read<object>(PhysicsRig, "physG");
-        grounded = GameApi.Read<bool>(Grounder, "isGrounded");
-        getTorso = GameApi.Read<object>(PhysicsRig, "torso");
-        getPelvis = GameApi.Read<Rigidbody>(Torso, "rbPelvis");
-        buttonA = GameApi.Call<bool>(GameApi.Method(Controller, "GetAButton"));
-        buttonB = GameApi.Call<bool>(GameApi.Method(Controller, "GetBButton"));
-        buttonADown = GameApi.Call<bool>(GameApi.Method(Controller, "GetAButtonDown"));
-        stick = GameApi.Call<Vector2>(GameApi.Method(Controller, "GetThumbStickAxis"));
-        alive = GameApi.Read<bool>(Health, "alive");
-        readHealthMode = GameApi.Read<object>(Health, "healthMode");
-        writeHealthMode = GameApi.WriteBoxed(Health, "healthMode");
+        Type rigManagerType = GameApi.Marrow("RigManager");
+        Type physicsRigType = GameApi.Marrow("PhysicsRig");
+        Type controllerType = GameApi.MemberType(typeof(Player), "LeftController");
+        Type handType = GameApi.MemberType(typeof(Player), "LeftHand");
+        Type healthType = GameApi.MemberType(rigManagerType, "health");
+        Type avatarType = GameApi.MemberType(rigManagerType, "avatar");
+        Type rigType = GameApi.Marrow("Rig");
+        Type simpleTransformType = GameApi.Marrow("Utilities.SimpleTransform");
+        Type torsoType = GameApi.MemberType(physicsRigType, "torso");
+        Type grounderType = GameApi.MemberType(physicsRigType, "physG");
+        getHealth = GameApi.Read<object>(rigManagerType, "health");
+        getAvatar = GameApi.Read<object>(rigManagerType, "avatar");
+        getAttached = GameApi.Read<object>(handType, "m_CurrentAttachedGO");
+        getGrounder = GameApi.Read<object>(physicsRigType, "physG");
+        grounded = GameApi.Read<bool>(grounderType, "isGrounded");
+        getTorso = GameApi.Read<object>(physicsRigType, "torso");
+        getPelvis = GameApi.Read<Rigidbody>(torsoType, "rbPelvis");
+        buttonA = GameApi.Call<bool>(GameApi.Method(controllerType, "GetAButton"));
+        buttonB = GameApi.Call<bool>(GameApi.Method(controllerType, "GetBButton"));
+        buttonADown = GameApi.Call<bool>(GameApi.Method(controllerType, "GetAButtonDown"));
+        stick = GameApi.Call<Vector2>(GameApi.Method(controllerType, "GetThumbStickAxis"));
+        alive = GameApi.Read<bool>(healthType, "alive");
+        readHealthMode = GameApi.Read<object>(healthType, "healthMode");
+        writeHealthMode = GameApi.WriteBoxed(healthType, "healthMode");
         // Preserve game-specific enum spelling and identity (including nested enum).
-        Type mode = GameApi.MemberType(Health, "healthMode");
+        Type mode = GameApi.MemberType(healthType, "healthMode");
         // Without an Invincible member the value stays null, and CanGod reports false.
         if (mode?.IsEnum is true && Enum.IsDefined(mode, "Invincible"))
             invincible = Enum.Parse(mode, "Invincible");
-        maxHealth = GameApi.Read<float>(Health, "max_Health");
-        writeHealth = GameApi.Write<float>(Health, "curr_Health");
-        readSpeed = GameApi.Read<float>(Avatar, "_speed");
-        writeSpeed = GameApi.Write<float>(Avatar, "_speed");
-        remapRigs = GameApi.Read<object>(RigManager, "remapRigs");
-        pressure = GameApi.Read<Transform>(Rig, "centerOfPressure");
-        marrowEntity = GameApi.Read<object>(PhysicsRig, "marrowEntity");
-        resetPose = GameApi.Method(GameApi.MemberType(PhysicsRig, "marrowEntity"), "ResetPose", typeof(bool));
+        maxHealth = GameApi.Read<float>(healthType, "max_Health");
+        writeHealth = GameApi.Write<float>(healthType, "curr_Health");
+        readSpeed = GameApi.Read<float>(avatarType, "_speed");
+        writeSpeed = GameApi.Write<float>(avatarType, "_speed");
+        remapRigs = GameApi.Read<object>(rigManagerType, "remapRigs");
+        pressure = GameApi.Read<Transform>(rigType, "centerOfPressure");
+        marrowEntity = GameApi.Read<object>(physicsRigType, "marrowEntity");
+        resetPose = GameApi.Method(GameApi.MemberType(physicsRigType, "marrowEntity"), "ResetPose", typeof(bool));
         Type handedness = GameApi.Marrow("Interaction.Handedness");
         if (handedness?.IsEnum is true && Enum.IsDefined(handedness, "BOTH"))
         {
-            resetHands = GameApi.Method(PhysicsRig, "ResetHands", handedness);
+            resetHands = GameApi.Method(physicsRigType, "ResetHands", handedness);
             bothHands = Enum.Parse(handedness, "BOTH");
         }
-        if (SimpleTransform != null)
+        if (simpleTransformType != null)
         {
-            teleport = GameApi.Method(Rig, "Teleport", SimpleTransform, typeof(bool));
-            createTransform = GameApi.Method(SimpleTransform, "Create", typeof(Vector3), typeof(Quaternion));
+            teleport = GameApi.Method(rigType, "Teleport", simpleTransformType, typeof(bool));
+            createTransform = GameApi.Method(simpleTransformType, "Create", typeof(Vector3), typeof(Quaternion));
         }
         MethodInfo jump = GameApi.Unique(GameApi.Marrow("RemapRig"), "Jump");
         // The hook is installed only when grounding and the pelvis can be read, because the boost
