@@ -701,17 +701,17 @@ internal sealed class VrPanel : IDisposable
         if (value.Length == 0) return value;
         const char Ellipsis = '…';
         if (font != null && font.dynamic) font.RequestCharactersInTexture(value + Ellipsis, FontResolution);
-        int ellipsisAdvance = GlyphAdvance(Ellipsis, font), width = 0, bytes = 0, fittedBytes = 0;
+        int ellipsisAdvance = GlyphAdvance(Ellipsis, font), width = 0, length = 0, fittedLength = 0;
         foreach (Rune rune in value.EnumerateRunes())
         {
             // Characters outside the BMP are counted as one full FontResolution (48 px) each
             // instead of being measured.
             width += rune.IsBmp ? GlyphAdvance((char)rune.Value, font) : FontResolution;
-            // fittedBytes counts UTF-16 units of the longest prefix that still leaves room for the
+            // fittedLength counts UTF-16 units of the longest prefix that still leaves room for the
             // ellipsis. If even the ellipsis alone does not fit, the label is emptied.
-            if (width > pixelBudget) return ellipsisAdvance <= pixelBudget ? value[..fittedBytes] + Ellipsis : "";
-            bytes += rune.Utf16SequenceLength;
-            if (width + ellipsisAdvance <= pixelBudget) fittedBytes = bytes;
+            if (width > pixelBudget) return ellipsisAdvance <= pixelBudget ? value[..fittedLength] + Ellipsis : "";
+            length += rune.Utf16SequenceLength;
+            if (width + ellipsisAdvance <= pixelBudget) fittedLength = length;
         }
         return value;
     }
